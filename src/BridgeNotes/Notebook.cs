@@ -26,11 +26,7 @@ internal sealed class Notebook
     }
 
     private static string DocName(string id) => "note-" + id;
-    private static string NewId()
-    {
-        var hex = Guid.NewGuid().ToString("N");
-        return hex[..16];
-    }
+    private static string NewId() => Guid.NewGuid().ToString("N")[..16];
 
     private static double NowMs() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
@@ -79,7 +75,7 @@ internal sealed class Notebook
     internal Note Clean(Note n, IReadOnlyCollection<string> folders)
     {
         var kind = n.Kind == "list" ? "list" : "note";
-        var c = new Note
+        return new Note
         {
             Id = n.Id != null && IdForm.IsMatch(n.Id) ? n.Id : NewId(),
             Kind = kind,
@@ -99,7 +95,6 @@ internal sealed class Notebook
             // everything newer by sending a date that has not arrived.
             Modified = n.Modified is > 0 and < 4e12 ? Math.Min(n.Modified, NowMs()) : NowMs(),
         };
-        return c;
     }
 
     /// Add or replace a note, by id, whole. keepTime keeps the time the

@@ -69,8 +69,7 @@ internal sealed class BackEnd : IMobileBackEnd
             }
             case Methods.NotesDelete:
             {
-                var id = Read<NoteId>(param).Id;
-                var ok = _notes.Delete(id);
+                var ok = _notes.Delete(Read<NoteId>(param).Id);
                 if (ok) Changed();
                 return new Ack { Ok = ok };
             }
