@@ -170,16 +170,16 @@ internal sealed class Notebook
                     Folders = all.Folders,
                 };
             }
-            var c = changes.Where(c => c.Kind == "doc").ToList();
+            var docChanges = changes.Where(c => c.Kind == "doc").ToList();
             return new NotesChanges
             {
                 Version = version,
                 Full = false,
-                Notes = c.Where(c => !c.Deleted && c.Name.StartsWith("note-", StringComparison.Ordinal))
+                Notes = docChanges.Where(c => !c.Deleted && c.Name.StartsWith("note-", StringComparison.Ordinal))
                     .Select(c => Read(c.Name[5..])).OfType<Note>().ToList(),
-                Gone = c.Where(c => c.Deleted && c.Name.StartsWith("note-", StringComparison.Ordinal))
+                Gone = docChanges.Where(c => c.Deleted && c.Name.StartsWith("note-", StringComparison.Ordinal))
                     .Select(c => c.Name[5..]).ToList(),
-                Folders = c.Any(c => c.Name == "folders") ? Folders() : null,
+                Folders = docChanges.Any(c => c.Name == "folders") ? Folders() : null,
             };
         }
     }
